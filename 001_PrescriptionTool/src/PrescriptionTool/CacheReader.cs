@@ -150,7 +150,7 @@ internal static class CacheReader
         }
     }
 
-    private static string ReadCacheText(string file)
+    public static string ReadCacheText(string file)
     {
         byte[] bytes = File.ReadAllBytes(file);
         if (bytes.Length >= 2 && bytes[0] == 31 && bytes[1] == 139)
