@@ -70,7 +70,7 @@ internal static class Core
             }
         }
 
-        List<string> labNames = printable.Select(d => d.Name).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
+        List<string> names = printable.Select(d => d.Name).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
         List<string> removedLabNames = labInspection.Select(d => d.Name).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
         if (printable.Count == 0)
         {
@@ -81,7 +81,7 @@ internal static class Core
         string reason = removedLabNames.Count > 0
             ? "仅保留药品/疫苗/驱虫/麻醉，已剔除化验/检查及非药品明细"
             : "仅保留药品/疫苗/驱虫/麻醉明细";
-        return new Decision(true, reason, labNames, removedLabNames, printable.Select(d => d.Id).Where(s => !string.IsNullOrEmpty(s)).ToList(), printable);
+        return new Decision(true, reason, names, removedLabNames, printable.Select(d => d.Id).Where(s => !string.IsNullOrEmpty(s)).ToList(), printable);
     }
 
     public static List<CategoryDetailGroup> CategorizeDetails(List<PrescriptionDetail> details, RuleSet ruleSet)
