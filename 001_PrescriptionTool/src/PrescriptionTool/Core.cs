@@ -113,11 +113,11 @@ internal static class Core
         }
         if (anesthesia.Count > 0)
         {
-            groups.Add(new CategoryDetailGroup("麻醉相关", Core.ContainsAny(anesthesia.Select(d => d.Name), ruleSet.AnesthesiaKeywords), anesthesia));
+            groups.Add(new CategoryDetailGroup("麻醉相关", ContainsAny(anesthesia.Select(d => d.Name), ruleSet.AnesthesiaKeywords), anesthesia));
         }
         if (immunization.Count > 0)
         {
-            groups.Add(new CategoryDetailGroup("免疫驱虫相关", Core.ContainsAny(immunization.Select(d => d.Name), ruleSet.ImmunizationDewormingKeywords), immunization));
+            groups.Add(new CategoryDetailGroup("免疫驱虫相关", ContainsAny(immunization.Select(d => d.Name), ruleSet.ImmunizationDewormingKeywords), immunization));
         }
         return groups;
     }
@@ -245,15 +245,15 @@ internal static class Core
 
     public static int CompareVersions(string left, string right)
     {
-        System.Version a;
-        System.Version b;
-        string a1 = (left ?? "").Trim();
-        string b1 = (right ?? "").Trim();
-        if (System.Version.TryParse(a1.TrimStart('v', 'V'), out a) && System.Version.TryParse(b1.TrimStart('v', 'V'), out b))
+        Version leftVersion;
+        Version rightVersion;
+        string leftText = (left ?? "").Trim();
+        string rightText = (right ?? "").Trim();
+        if (Version.TryParse(leftText.TrimStart('v', 'V'), out leftVersion) && Version.TryParse(rightText.TrimStart('v', 'V'), out rightVersion))
         {
-            return a.CompareTo(b);
+            return leftVersion.CompareTo(rightVersion);
         }
-        return String.Compare(left, right, StringComparison.OrdinalIgnoreCase);
+        return string.Compare(left, right, StringComparison.OrdinalIgnoreCase);
     }
 
     public static bool OpenUrl(string url)
