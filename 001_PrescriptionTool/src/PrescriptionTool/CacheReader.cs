@@ -54,10 +54,10 @@ internal static class CacheReader
                     {
                         foreach (object child in nested)
                         {
-                            Dictionary<string, object> r = child as Dictionary<string, object>;
-                            if (r != null && Arr(r, "prescription_details") != null)
+                            Dictionary<string, object> nestedRow = child as Dictionary<string, object>;
+                            if (nestedRow != null && Arr(nestedRow, "prescription_details") != null)
                             {
-                                result.Add(BuildRecord(r, row, file, total, page));
+                                result.Add(BuildRecord(nestedRow, row, file, total, page));
                             }
                         }
                     }
