@@ -61,17 +61,17 @@ internal static class PrescriptionPdfPrint
                 Console.WriteLine("续打起点 " + startSheet + " 超过总张数 " + totalSheets + "，没有需要打印的内容。");
                 return 0;
             }
-            int iter = startSheet;
+            int sheet = startSheet;
 
-            while (iter <= totalSheets)
+            while (sheet <= totalSheets)
             {
-                nextPage = (iter - 1) * pagesPerSheet;
+                nextPage = (sheet - 1) * pagesPerSheet;
                 sheetEnd = Math.Min(nextPage + pagesPerSheet, pages.Count);
                 string sheetNames = SheetNames(nextPage, sheetEnd);
 
                 using (PrintDocument doc = new PrintDocument())
                 {
-                    doc.DocumentName = "处方 " + iter.ToString("00") + "/" + totalSheets + " - " + sheetNames;
+                    doc.DocumentName = "处方 " + sheet.ToString("00") + "/" + totalSheets + " - " + sheetNames;
                     doc.PrinterSettings.PrinterName = printerName;
                     if (!doc.PrinterSettings.IsValid)
                         throw new InvalidOperationException("Printer is not valid: " + printerName);
@@ -82,8 +82,8 @@ internal static class PrescriptionPdfPrint
                     doc.Print();
                 }
 
-                Console.WriteLine("已送打 第 " + iter + "/" + totalSheets + " 张：" + sheetNames);
-                iter++;
+                Console.WriteLine("已送打 第 " + sheet + "/" + totalSheets + " 张：" + sheetNames);
+                sheet++;
             }
 
             Console.WriteLine("Printed " + (totalSheets - startSheet + 1).ToString(CultureInfo.InvariantCulture)
@@ -106,8 +106,8 @@ internal static class PrescriptionPdfPrint
         List<string> names = new List<string>();
         for (int i = first; i < endExclusive; i++)
         {
-            string n = Path.GetFileNameWithoutExtension(pages[i].Path);
-            if (!names.Contains(n)) names.Add(n);
+            string name = Path.GetFileNameWithoutExtension(pages[i].Path);
+            if (!names.Contains(name)) names.Add(name);
         }
         string joined = string.Join(" + ", names.ToArray());
         return joined.Length > 80 ? joined.Substring(0, 80) + "…" : joined;
